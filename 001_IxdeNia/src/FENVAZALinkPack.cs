@@ -1,0 +1,10 @@
+using System.Collections.Concurrent;
+
+namespace IxdeNia
+{
+    public struct FENVAZALinkPack
+    {
+        public byte 指令;
+        public byte[] 数据;
+    }
+}
