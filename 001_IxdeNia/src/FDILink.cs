@@ -28,16 +28,13 @@ namespace IxdeNia
         }
         public void 发送(FENVAZALinkPack 包)
         {
-            int 数据长度 = 包.数据 == null ? 0 : 包.数据.Length;
+            int 数据长度 = 包.数据.Length;
             byte[] 帧 = new byte[数据长度 + 6];
             帧[0] = 帧头;
             帧[1] = 包.指令;
             帧[2] = (byte)(数据长度 & 0xFF);
             帧[3] = (byte)((数据长度 >> 8) & 0xFF);
-            if (数据长度 > 0)
-            {
-                Array.Copy(包.数据, 0, 帧, 4, 数据长度);
-            }
+            Array.Copy(包.数据, 0, 帧, 4, 数据长度);
             帧[数据长度 + 4] = 校验(帧, 数据长度);
             帧[数据长度 + 5] = 帧尾;
             发送函数(帧);

@@ -71,18 +71,7 @@ namespace IxdeNia
                 return true;
             }
             //地址相同
-            if (应答包.数据.Length < 4)
-            {
-                return false;
-            }
-            for (int 下标 = 0; 下标 < 4; 下标++)
-            {
-                if (发送包.数据[下标] != 应答包.数据[下标])
-                {
-                    return false;
-                }
-            }
-            return true;
+            return 应答包.数据.Length >= 4 && 应答包.数据.AsSpan(0, 4).SequenceEqual(发送包.数据.AsSpan(0, 4));
         }
         public Dictionary<string, string> 获得设备信息()
         {
@@ -104,10 +93,7 @@ namespace IxdeNia
             //[地址,4字节小端][块]
             int 长度 = Math.Min(块字节数, 内容.Length - 偏移);
             byte[] 数据 = new byte[4 + 长度];
-            数据[0] = (byte)(地址 & 0xFF);
-            数据[1] = (byte)((地址 >> 8) & 0xFF);
-            数据[2] = (byte)((地址 >> 16) & 0xFF);
-            数据[3] = (byte)((地址 >> 24) & 0xFF);
+            BitConverter.GetBytes(地址).CopyTo(数据, 0);
             Array.Copy(内容, 偏移, 数据, 4, 长度);
             return 数据;
         }

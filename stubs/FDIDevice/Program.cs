@@ -48,8 +48,7 @@ namespace FDIDevice
                     else if (包.指令 == 0x02 || 包.指令 == 0x03)
                     {
                         uint 地址 = BitConverter.ToUInt32(包.数据, 0);
-                        应答 = new byte[4];
-                        Array.Copy(包.数据, 应答, 4);
+                        应答 = 包.数据[..4];
                         if (包.指令 == 0x02)
                         {
                             if (地址 == 0)
