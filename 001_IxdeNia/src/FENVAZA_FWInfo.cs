@@ -363,6 +363,10 @@ namespace IxdeNia
                     偏移 += 固件[index + 1];
                     偏移 *= 256;
                     偏移 += 固件[index];
+                    if (偏移 == 0 || 偏移 > 4096)
+                    {
+                        return "";
+                    }
                     return System.Text.Encoding.UTF8.GetString(固件, 偏移 + 1, 固件[偏移]);
                 }
                 throw new Exception();

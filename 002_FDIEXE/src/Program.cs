@@ -74,6 +74,8 @@ namespace FDI固件写入EXE
 							try
 							{
 								serial.PortName = port;
+								serial.Open();
+								serial.Close();
 								if ( !serial.IsOpen )
 								{
 									sb.Append( port + "|" );
