@@ -14,7 +14,7 @@ namespace FDI固件写入EXE
             #region 解析命令行参数
             {
 				string path = null;
-                string crom = null;
+                string com = null;
                 bool control_firmware = false;
                 bool control_program = false;
                 bool control_target = false;
@@ -26,7 +26,7 @@ namespace FDI固件写入EXE
 					{
 						if ( arg[0].ToUpper() == ( "COM" ) )
 						{
-							crom = arg[1];
+							com = arg[1];
 						}
 						else if ( arg[0].ToUpper() == ( "FW" ) )
 						{
@@ -35,8 +35,8 @@ namespace FDI固件写入EXE
 					}
 					else
 					{
-						string 非法参数 = line.ToLower();
-						switch ( 非法参数 )
+						string 选项 = line.ToLower();
+						switch ( 选项 )
 						{
 							case "-s":
 							case "--s":
@@ -132,12 +132,12 @@ namespace FDI固件写入EXE
                     }
                     if ( control_target )
                     {
-                        if ( crom == null )
+                        if ( com == null )
                         {
                             Console.WriteLine( "请输入串口号" );
                             return;
                         }
-                        全自动烧录 检索串口 = new 全自动烧录( crom );
+                        全自动烧录 检索串口 = new 全自动烧录( com );
                         if ( 检索串口.ErrMsg != null )
                         {
                             Console.WriteLine( "Error:{0}", 检索串口.ErrMsg );
@@ -155,12 +155,12 @@ namespace FDI固件写入EXE
 							Console.WriteLine( "无法打开固件路径" );
 							return;
 						}
-						if ( crom == null )
+						if ( com == null )
 						{
 							Console.WriteLine( "请输入串口号" );
 							return;
 						}
-                        全自动烧录 执行烧录 = new 全自动烧录( data, crom );
+                        全自动烧录 执行烧录 = new 全自动烧录( data, com );
                         if ( 执行烧录.ErrMsg != null )
                         {
                             Console.WriteLine( "Error:{0}", 执行烧录.ErrMsg );

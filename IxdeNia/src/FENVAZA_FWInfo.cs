@@ -5,13 +5,13 @@ namespace IxdeNia
 {
     internal class FENVAZA_FWInfo
     {
-        public FENVAZA_FWOBJ this[string value]
+        public FENVAZA_FWOBJ this[string 名称]
         {
             get
             {
                 foreach(var c in 基本元素列表)
                 {
-                    if(c.name == value)
+                    if(c.name == 名称)
                     {
                         return c;
                     }
