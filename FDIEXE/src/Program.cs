@@ -24,11 +24,11 @@ namespace FDI固件写入EXE
 					string[] arg = line.Split( '=' );
 					if ( arg.Length == 2 )
 					{
-						if ( arg[0].ToUpper() == ( "COM" ) )
+						if ( arg[0].ToUpper() == "COM" )
 						{
 							com = arg[1];
 						}
-						else if ( arg[0].ToUpper() == ( "FW" ) )
+						else if ( arg[0].ToUpper() == "FW" )
 						{
 							path = arg[1];
 						}
@@ -196,15 +196,15 @@ namespace FDI固件写入EXE
                 fwreader = new FWReader( 固件 );
                 if ( fwreader.IsOK == false )
                 {
-                    ErrMsg = ( "FDI文件解析错误" );
+                    ErrMsg = "FDI文件解析错误";
                     return;
                 }
                 SerialPort serial = new SerialPort();
-                serial.PortName = ( 串口 );
-                serial.Parity = ( Parity.None );
-                serial.BaudRate = ( 921600 );
-                serial.DataBits = ( 8 );
-                serial.StopBits = ( StopBits.One );
+                serial.PortName = 串口;
+                serial.Parity = Parity.None;
+                serial.BaudRate = 921600;
+                serial.DataBits = 8;
+                serial.StopBits = StopBits.One;
                 serial.Open();
                 Double 之前进度 = 0;
                 if ( serial.IsOpen )
@@ -230,7 +230,7 @@ namespace FDI固件写入EXE
                     FW.烧写程序( 固件头公共部分, 固件有效成分, Convert.ToUInt32( k, 16 ) );
                     if ( FW.等待完成() == false )
                     {
-                        ErrMsg = ( "烧写失败请重新烧写!" );
+                        ErrMsg = "烧写失败请重新烧写!";
                     }
                 }
 				serial.Close();
@@ -243,7 +243,7 @@ namespace FDI固件写入EXE
                 fwreader = new FWReader( 固件 );
                 if ( fwreader.IsOK == false )
                 {
-                    ErrMsg = ( "FDI文件解析错误" );
+                    ErrMsg = "FDI文件解析错误";
                     return;
                 }
             }
@@ -251,11 +251,11 @@ namespace FDI固件写入EXE
             public 全自动烧录( string 串口 )
             {
                 SerialPort serial = new SerialPort();
-                serial.PortName = ( 串口 );
-                serial.Parity = ( Parity.None );
-                serial.BaudRate = ( 921600 );
-                serial.DataBits = ( 8 );
-                serial.StopBits = ( StopBits.One );
+                serial.PortName = 串口;
+                serial.Parity = Parity.None;
+                serial.BaudRate = 921600;
+                serial.DataBits = 8;
+                serial.StopBits = StopBits.One;
                 serial.Open();
                 if ( serial.IsOpen )
                 {
@@ -280,7 +280,7 @@ namespace FDI固件写入EXE
                     }
                     else
                     {
-                        ErrMsg = ( "连接超时" );
+                        ErrMsg = "连接超时";
                     }
                     serial.Close();
                 }

@@ -44,9 +44,9 @@ namespace IxdeNia
         {
             if((list[bytes] & (1 << bits)) > 0)
             {
-                return (1);
+                return 1;
             }
-            return (0);
+            return 0;
         }
         private byte[] ToBlock56bits(byte[] value)
         {
@@ -141,7 +141,7 @@ namespace IxdeNia
             byte[] 输出 = new byte[二进制.Length];
             for (int 下标 = 0;下标 < 二进制.Length; 下标++)
             {
-                输出[下标] = 加密表[(前字节 ^ 二进制[下标])];
+                输出[下标] = 加密表[前字节 ^ 二进制[下标]];
                 前字节 = 输出[下标];
             }
             return ToValue(输出);
@@ -176,7 +176,7 @@ namespace IxdeNia
                 for (int 下标 = 0;下标<128;下标++)
                 {
                     int 真实下标 = 集合下标 * 128 + 下标;
-                    输出[真实下标] = 加密表[(前字节 ^ 二进制[真实下标])];
+                    输出[真实下标] = 加密表[前字节 ^ 二进制[真实下标]];
                     前字节 = 输出[真实下标];
                 }
             }
