@@ -209,11 +209,11 @@ namespace FDI固件写入EXE
                 Double 之前进度 = 0;
                 if ( serial.IsOpen )
                 {
-                    FDILink p = new FDILink( ( buf ) =>
+                    FDILink 链路 = new FDILink( ( buf ) =>
                     {
                         serial.Write( buf, 0, buf.Length );
                     } );
-                    FDI_FWWriter FW = new FDI_FWWriter( p, false );
+                    FDI_FWWriter FW = new FDI_FWWriter( 链路, false );
                     serial.DataReceived += delegate ( object obj, SerialDataReceivedEventArgs target )
                     {
                         var buf = new byte[serial.BytesToRead];
@@ -226,8 +226,8 @@ namespace FDI固件写入EXE
                             之前进度 = 目前进度;
                         }
                     };
-                    string k = fwreader.GetParams( true )["Firmware_Address"];
-                    FW.烧写程序( 固件头公共部分, 固件有效成分, Convert.ToUInt32( k, 16 ) );
+                    string 固件地址 = fwreader.GetParams( true )["Firmware_Address"];
+                    FW.烧写程序( 固件头公共部分, 固件有效成分, Convert.ToUInt32( 固件地址, 16 ) );
                     if ( FW.等待完成() == false )
                     {
                         ErrMsg = "烧写失败请重新烧写!";
@@ -259,11 +259,11 @@ namespace FDI固件写入EXE
                 serial.Open();
                 if ( serial.IsOpen )
                 {
-                    FDILink p = new FDILink( ( buf ) =>
+                    FDILink 链路 = new FDILink( ( buf ) =>
                     {
                         serial.Write( buf, 0, buf.Length );
                     } );
-                    FDI_FWWriter FW = new FDI_FWWriter( p, false );
+                    FDI_FWWriter FW = new FDI_FWWriter( 链路, false );
                     serial.DataReceived += delegate ( object obj, SerialDataReceivedEventArgs target )
                     {
                         var buf = new byte[serial.BytesToRead];
